@@ -93,7 +93,7 @@ public class Minimap : MonoBehaviour
     public RawImage m_mapImageSmall = new(), m_mapImageLarge = new();
     public int m_textureSize = 2048;
     public float m_pixelSize = 12f;
-    public float m_exploreRadius = 100f;
+    public float m_exploreRadius = 30f;
     private bool[] m_explored = null!;
 
     private void Awake()
