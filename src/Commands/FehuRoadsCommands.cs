@@ -2,23 +2,10 @@
  * Adds a fehuroads console command with stats and rebuild-render subcommands and removes it again
  * on plugin shutdown.
  */
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Bootstrap;
-using BepInEx.Logging;
 using HarmonyLib;
 using System.Collections;
-using Evtavel.FehuRoads.Core;
-using Evtavel.FehuRoads.Rendering;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Rendering;
 using Evtavel.FehuRoads.Plugin;
-using GL = UnityEngine.GUILayout;
-using Mathf = UnityEngine.Mathf;
 
 namespace Evtavel.FehuRoads.Commands;
  
