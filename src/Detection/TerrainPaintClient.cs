@@ -6,7 +6,7 @@
  */
 using Evtavel.FehuRoads.Core;
 using Evtavel.FehuRoads.Plugin;
-using HarmonyLib;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace Evtavel.FehuRoads.Detection;
@@ -35,10 +35,10 @@ internal static class TerrainPaintClient
         var radius = Mathf.Clamp(settings.m_paintRadius, .5f, 12f);
         var x0 = Mathf.FloorToInt(pos.x - radius); var x1 = Mathf.CeilToInt(pos.x + radius);
         var z0 = Mathf.FloorToInt(pos.z - radius); var z1 = Mathf.CeilToInt(pos.z + radius);
-        var cells = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<long, RoadType>>();
+        var cells = new List<KeyValuePair<long, RoadType>>();
         var sqr = radius * radius;
         for (var z = z0; z <= z1; z++) for (var x = x0; x <= x1; x++)
-                if (new Vector2(x - pos.x, z - pos.z).sqrMagnitude <= sqr) cells.Add(new System.Collections.Generic.KeyValuePair<long, RoadType>(RoadDatabase.Key(x, z), type));
+                if (new Vector2(x - pos.x, z - pos.z).sqrMagnitude <= sqr) cells.Add(new KeyValuePair<long, RoadType>(RoadDatabase.Key(x, z), type));
         plugin.LogInfo("[FehuRoads] Terrain hint pos=" + pos + " tool=" + type.ToString().ToUpperInvariant() + " cells=" + cells.Count);
         plugin.SendRoadUpdate(cells);
     }

@@ -11,7 +11,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using Evtavel.FehuRoads.Plugin;
 using HarmonyLib;
-using UnityEngine;
 
 namespace Evtavel.FehuRoads.Integration;
 
@@ -46,7 +45,7 @@ internal static class FcwCompatibility
     }
 
     private static bool Resolve(ref bool __result, ref object ____gridPlugin,
-        ref System.Reflection.MethodInfo ____isConnectedByPavedRoad)
+        ref MethodInfo ____isConnectedByPavedRoad)
     {
         var plugin = FehuRoadsPlugin.Instance;
         // With no instance, the patched TryResolve body runs unchanged.

@@ -16,7 +16,7 @@ namespace Evtavel.FehuRoads.Networking;
 
 internal sealed class ClientRoadNetwork
 {
-    private const int ProtocolVersion = 1;
+    private const int ProtocolVersion = RoadProtocol.Version;
     private const int DeltaChunkCells = 512;
     private readonly FehuRoadsPlugin _plugin;
     private readonly RpcBindings _bindings = new();

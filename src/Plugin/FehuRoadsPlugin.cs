@@ -16,13 +16,11 @@ using Evtavel.FehuRoadsGrid;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Mathf = UnityEngine.Mathf;
 
 namespace Evtavel.FehuRoads.Plugin;
  
@@ -46,7 +44,7 @@ public sealed class FehuRoadsPlugin : BaseUnityPlugin, IRoadDataProvider
     internal ConfigEntry<bool> DirtEnabled = null!, PavedEnabled = null!, NetworkEnabled = null!, DebugLogging = null!;
     internal ConfigEntry<string> DirtColorHex = null!, PavedColorHex = null!;
     internal ConfigEntry<float> DirtWidth = null!, PavedWidth = null!;
-    internal FehuRoadsGrid.GridPlugin Server { get; private set; } = null!;
+    internal GridPlugin Server { get; private set; } = null!;
     public event System.Action<RoadCell, RoadType>? RoadDataChanged;
     /// <summary>
     /// The connectivity queries below go only to the server, but this lookup falls back to the
@@ -78,7 +76,7 @@ public sealed class FehuRoadsPlugin : BaseUnityPlugin, IRoadDataProvider
         // subscribers see edits from either without knowing which one is active.
         _roads = new RoadDatabase(); _roads.Changed += ForwardChange;
         _network = new ClientRoadNetwork(this);
-        Server = new FehuRoadsGrid.GridPlugin(Config, Logger);
+        Server = new GridPlugin(Config, Logger);
         Server.Roads.Changed += ForwardChange;
         Server.Roads.ChunkChanged += ServerChunkChanged;
         Logger.LogInfo("[FehuRoads] Unified plugin loaded version=420.2.0");
@@ -97,7 +95,7 @@ public sealed class FehuRoadsPlugin : BaseUnityPlugin, IRoadDataProvider
     private void InstallFcwTacticalBridge()
     {
         if (FcwTacticalAttached) return;
-        if (!Chainloader.PluginInfos.TryGetValue("com.evtavel.clanwarfare", out BepInEx.PluginInfo fcw) || fcw?.Instance == null)
+        if (!Chainloader.PluginInfos.TryGetValue("com.evtavel.clanwarfare", out PluginInfo fcw) || fcw?.Instance == null)
         {
             Logger.LogInfo("[FehuRoads] FCW map bridge not present; vanilla maps remain enabled");
             return;
@@ -179,9 +177,9 @@ public sealed class FehuRoadsPlugin : BaseUnityPlugin, IRoadDataProvider
     /// Walks every entry of whichever store Roads resolves to; role is host or dedicated only when
     /// the server world is ready, otherwise client, and the world id prints in hex.
     /// </summary>
-    internal string Stats() { int dirt=0; int paved=0; foreach(KeyValuePair<long,RoadType> e in Roads.Entries) if(e.Value==RoadType.Dirt)dirt++; else if(e.Value==RoadType.Paved)paved++; bool server=Server != null && Server.WorldReady; string role=server ? (ZNet.instance.IsDedicated()?"dedicated":"host"):"client"; long world=server?Server.WorldUid:_worldUid; return $"FehuRoads role={role} protocol=1 world={world:X} snapshot={_snapshotComplete} chunks={Roads.ChunkCount} dirt={dirt} paved={paved}"; }
+    internal string Stats() { int dirt=0; int paved=0; foreach(KeyValuePair<long,RoadType> e in Roads.Entries) if(e.Value==RoadType.Dirt)dirt++; else if(e.Value==RoadType.Paved)paved++; bool server=Server != null && Server.WorldReady; string role=server ? (ZNet.instance.IsDedicated()?"dedicated":"host"):"client"; long world=server?Server.WorldUid:_worldUid; return $"FehuRoads role={role} protocol={RoadProtocol.Version} world={world:X} snapshot={_snapshotComplete} chunks={Roads.ChunkCount} dirt={dirt} paved={paved}"; }
     internal void InvalidateRender() { if (_overlay != null) _overlay.Invalidate(); }
-    internal void SendRoadUpdate(System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<long, RoadType>> cells) { _network.SendRoadUpdate(cells); }
+    internal void SendRoadUpdate(IList<KeyValuePair<long, RoadType>> cells) { _network.SendRoadUpdate(cells); }
     internal void LogInfo(string message) { Logger.LogInfo(message); }
     internal void LogWarning(string message) { Logger.LogWarning(message); }
     /// <summary>
@@ -191,7 +189,7 @@ public sealed class FehuRoadsPlugin : BaseUnityPlugin, IRoadDataProvider
     public bool IsConnectedByPavedRoad(Vector3 from, Vector3 to) { return Server != null && Server.WorldReady && Server.IsConnectedByPavedRoad(from, to); }
     public bool FindRoadConnection(Vector3 from, Vector3 to, out RoadConnectionStatus status) { status = GetConnectionStatus(from, to); return status == RoadConnectionStatus.Connected; }
     public RoadConnectionStatus GetConnectionStatus(Vector3 from, Vector3 to) { return Server == null || !Server.WorldReady ? RoadConnectionStatus.None : Server.GetConnectionStatus(from, to); }
-    public bool TryGetClanAffiliation(Vector3 position, out RoadClanAffiliation affiliation) { return FehuRoadsGrid.ClanAffiliationService.TryGetAffiliation(position, out affiliation); }
+    public bool TryGetClanAffiliation(Vector3 position, out RoadClanAffiliation affiliation) { return ClanAffiliationService.TryGetAffiliation(position, out affiliation); }
     /// <summary>
     /// Ends the session, drops the overlay and command, detaches event handlers, disposes the
     /// server, clears FCW hooks, then removes every Harmony patch made under this id.
