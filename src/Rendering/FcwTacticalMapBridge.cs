@@ -8,7 +8,7 @@ using UnityEngine;
 namespace Evtavel.FehuRoads.Rendering;
 
 /// <summary>
-/// Static target for FCW's tactical map postfix.
+/// Static target for FCW's tactical map prefix.
 /// </summary>
 internal static class FcwTacticalMapBridge
 {
