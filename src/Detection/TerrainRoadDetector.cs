@@ -89,9 +89,9 @@ public sealed class TerrainRoadDetector
             // True counts a new cell; false with the out flag set counts as already known, and
             // false without it is not counted.
             if (LegacyRoadBackfill.TryAddMissing(_roads, wx, wz, type, stoneRoadsEnabled, dirtRoadsEnabled,
-                out var acceptedTypeWasEnabled))
+                out var alreadyKnown))
                 result.NewRoadCells++;
-            else if (acceptedTypeWasEnabled)
+            else if (alreadyKnown)
                 result.AlreadyKnown++;
         }
         return result;
