@@ -8,7 +8,7 @@ public class JobTests
     private static HostProcess ListenHost(params string[] flags) => new(new[] { "host", HostProcess.NewConfig(), "world", "0" }.Concat(flags).ToArray());
 
     [Fact]
-    public void J1_StartsHooksAndSaves_ButRefusesBesideTheLegacyGrid()
+    public void StartsHooksAndSaves_ButRefusesBesideTheLegacyGrid()
     {
         using (var host = ListenHost())
         {
@@ -22,7 +22,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_ConsoleCommand()
+    public void ConsoleCommand()
     {
         using var host = ListenHost();
         host.Ask("fehuroads", "fehuroads stats | rebuild-render");
@@ -32,7 +32,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_ClientPaintIsSentToTheServer()
+    public void ClientPaintIsSentToTheServer()
     {
         using var server = new HostProcess("server", HostProcess.NewConfig(), "world", "0");
         using var client = new HostProcess("client", HostProcess.NewConfig(), server.Port.ToString());
@@ -42,7 +42,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_J5_ServerAnswersSnapshotsAndBroadcastsChanges_ClientResetsOnDisconnect()
+    public void ServerAnswersSnapshotsAndBroadcastsChanges_ClientResetsOnDisconnect()
     {
         var server = new HostProcess("server", HostProcess.NewConfig(), "world", "0");
         using var first = new HostProcess("client", HostProcess.NewConfig(), server.Port.ToString());
@@ -57,7 +57,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_WorldIsSavedAndLoadedAgainByName()
+    public void WorldIsSavedAndLoadedAgainByName()
     {
         var config = HostProcess.NewConfig();
         using (var host = new HostProcess("host", config, "world", "0"))
@@ -75,7 +75,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_PublicApiAnswersRoadTypeAndConnectivity()
+    public void PublicApiAnswersRoadTypeAndConnectivity()
     {
         using var host = ListenHost();
         foreach (var x in new[] { -3, 0, 3 }) host.Ask($"paint paved {x} 0 2", "Terrain hint");
@@ -86,7 +86,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J8_ClanAffiliationComesFromClaimedTerritory()
+    public void ClanAffiliationComesFromClaimedTerritory()
     {
         using var host = ListenHost("--clan");
         host.Ask("clanwar claim red 0 0 20", "clan red claims");
@@ -95,7 +95,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J9_OverlayDrawsEnabledExploredRoadsInTheirColour()
+    public void OverlayDrawsEnabledExploredRoadsInTheirColour()
     {
         using var host = ListenHost();
         host.Ask("paint paved 3 0 1", "Terrain hint");
@@ -110,7 +110,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_ClanPluginAsksRoadsThroughThisPluginAndItsMapShowsThem()
+    public void ClanPluginAsksRoadsThroughThisPluginAndItsMapShowsThem()
     {
         using var host = ListenHost("--clan");
         host.WaitFor("FCW legacy GUID resolver adapted");
