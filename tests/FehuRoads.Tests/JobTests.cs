@@ -22,7 +22,7 @@ public class JobTests
     }
 
     [Fact]
-    public void ConsoleCommand()
+    public void ConsoleCommandPrintsUsageAndStats_AndInvalidatesTheRenderer()
     {
         using var host = ListenHost();
         host.Ask("fehuroads", "fehuroads stats | rebuild-render");
